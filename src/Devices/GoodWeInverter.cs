@@ -25,6 +25,17 @@ namespace SOLNOTEC.Devices
         string firmwareVersion_ = string.Empty;
         public string FirmwareVersion { get => firmwareVersion_; internal set => firmwareVersion_ = value; }
 
+        readonly List<string> addresses_ = new List<string>();
+
+        int protocolVersion_;
+        public int ProtocolVersion { get => protocolVersion_; private set => protocolVersion_ = value; }
+
+        /// <summary>Consecutive failed reads, counted by the driver.</summary>
+        internal int failures;
+
+        /// <summary>False once the reads failed three times in a row.</summary>
+        public bool? Connectable { get => failures >= 3 ? false : (bool?)true; }
+
         int ratedPower_;
         public int RatedPower { get => ratedPower_; internal set => ratedPower_ = value; }
 
@@ -127,6 +138,23 @@ namespace SOLNOTEC.Devices
             {
                 sensor.Deliver(serialNumber);
             }
+        }
+
+        internal void addAddress(string address)
+        {
+            onConsole?.Invoke($"GoodWeInverter.addAddress({Address}) address:{address}");
+            if (!hasAddress(address))
+                addresses_.Add(address);
+        }
+
+        internal bool hasAddress(string address)
+        {
+            return Address == address || addresses_.Contains(address);
+        }
+
+        internal void setProtocol(int protocolVersion)
+        {
+            ProtocolVersion = protocolVersion;
         }
 
         internal void SetIndex(int index)

@@ -180,7 +180,7 @@ namespace SOLNOTEC.Devices
 					foreach(GoodWeInverter ws in Inverters)
 						{
 						ws.failures = 0;
-						ws.setBattery(ws.Battery == null ? (bool?) null : true);
+						ws.hasBattery = ws.Battery == null ? (bool?) null : true;
 						}
 					}
 
@@ -466,7 +466,7 @@ namespace SOLNOTEC.Devices
 				{
 				if(token != linkToken) return false;
 
-				GoodWeInverter info = Inverters.FirstOrDefault(w => w.Address == address);
+				GoodWeInverter info = Inverters.FirstOrDefault(w => w.hasAddress(address));
 				if(info != null && talking.Contains(info)) continue;
 
 				if(Read(address, ref info, inverters))
@@ -542,7 +542,7 @@ namespace SOLNOTEC.Devices
 
 						// A known serial only adds this address to its existing inverter, so a
 						// unit reachable at two addresses is not duplicated.
-						info = Inverters.FirstOrDefault(w => w.Serial == serial);
+						info = Inverters.FirstOrDefault(w => w.SerialNumber == serial);
 						// One serial per physical machine: another address of the same unit is added to it.
 						if(info != null) info.addAddress(address);
 						else info = Create(address, plate);
@@ -568,10 +568,10 @@ namespace SOLNOTEC.Devices
 						// A refused battery read fixes Battery to false only while it is still
 						// unknown.
 						if(block == null && modbus.lastException != 0 && info.Battery == null)
-							info.setBattery(false);
+							info.hasBattery = false;
 						}
 
-					info.update(live, block, inverters, onConsole);
+					info.Deliver(live, block, inverters, onConsole);
 					return true;
 					}
 				catch(Exception ex)
@@ -596,9 +596,9 @@ namespace SOLNOTEC.Devices
 			// underscores.
 			string name = string.IsNullOrEmpty(serial) ? address.Replace('.', '_') : serial;
 			GoodWeInverter info = new GoodWeInverter(this, address, "GoodWe " + name){ onConsole = onConsole };
-			info.setSerial(serial);
-			info.setModel(SOLNOTECModbus.text(plate, 11, 5));
-			info.setFirmware(SOLNOTECModbus.text(plate, 21, 6));
+			info.SerialNumber = serial;
+			info.Model = SOLNOTECModbus.text(plate, 11, 5);
+			info.FirmwareVersion = SOLNOTECModbus.text(plate, 21, 6);
 			info.setProtocol((int) plate[1]); // Protocol version
 			var newInverter = info;
 			foreach(var embedded in newInverter.Sensors) embedded.onConsole = onConsole;
@@ -611,8 +611,8 @@ namespace SOLNOTEC.Devices
 				// Plant numbers are assigned only when a second inverter appears: the first
 				// becomes plant 1 and each later one gets its count, for example 2 and then 3. A
 				// lone inverter keeps no plant number.
-				if(plants == 2) Inverters[0].setPlant(1);
-				if (plants > 1) newInverter.setPlant(plants);
+				if(plants == 2) Inverters[0].SetIndex(1);
+				if (plants > 1) newInverter.SetIndex(plants);
 
 				// The driver's own model, serial and firmware come from the first inverter only.
 				if(Inverters.Count == 1)

@@ -117,6 +117,8 @@ namespace SOLNOTEC.License
                 isOn = on;
                 if (on)
                     On();
+                else
+                    Logger.Stop();
             }
             onChanged?.Invoke(isOn);
         }
