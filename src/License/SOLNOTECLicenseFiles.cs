@@ -125,7 +125,7 @@ namespace SOLNOTEC.License
         public static bool isFree(SkuKey sk)
         {
             onConsole?.Invoke($"SOLNOTECLicenseFiles.isFree(1) sku:{sk.sku}");
-            return sk.isEntry && (string.Equals(sk.key, SOLNOTECLicensePaths.cNoKey, StringComparison.Ordinal));
+            return sk.isEntry && (string.Equals(sk.key, string.Empty, StringComparison.Ordinal));
         }
 
         public static string siteName(string key)
