@@ -1,6 +1,6 @@
 // Stand-in for the control system's Ethernet API (SimplSharp), not the real library: only the
 // member that src/License calls. The MAC address is that of this machine's first network
-// interface that isn't the loopback.
+// interface that isn't the loopback, one that is up taken first.
 using System.Linq;
 using System.Net.NetworkInformation;
 
@@ -12,7 +12,7 @@ namespace Crestron.SimplSharp
 
         public static string GetEthernetParameter(ETHERNET_PARAMETER_TO_GET parameter, int adapter)
         {
-            NetworkInterface? nic = NetworkInterface.GetAllNetworkInterfaces()
+            NetworkInterface? nic = NetworkInterface.GetAllNetworkInterfaces().OrderBy(n => n.OperationalStatus != OperationalStatus.Up)
                 .FirstOrDefault(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.GetPhysicalAddress().GetAddressBytes().Length == 6);
             if (nic == null)
                 return string.Empty;
