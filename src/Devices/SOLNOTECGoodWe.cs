@@ -266,8 +266,8 @@ namespace SOLNOTEC.Devices
 						lock (found)
 							{
 							// The kit answers both ports it listens on, so each unit arrives twice.
-							if (found.Any(a => a.StartsWith(remote.Address.ToString() + ":"))) return;
-							found.Add(remote.ToString());
+							if (found.Contains(remote.Address.ToString())) return;
+							found.Add(remote.Address.ToString());
 							onConsole?.Invoke("<SOLNOTECGoodWe> - Search() : Found " + remote.ToString());
 							}
 						};

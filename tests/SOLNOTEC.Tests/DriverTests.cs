@@ -68,7 +68,7 @@ namespace SOLNOTEC.Tests
             driver.onStatus = d => ++status;
 
             Assert.True(driver.Link("", 0, true));
-            Assert.Equal("127.0.0.2:48899,127.0.0.3:48899", driver.Address);
+            Assert.Equal("127.0.0.2,127.0.0.3", driver.Address);
             Assert.Equal(new[] { "Solar 1", "Grid Import 1", "Grid Export 1", "House Use 1", "Battery 1", "Solar 2", "Grid Import 2", "Grid Export 2", "House Use 2" }, r.added);
             Assert.Equal(1, status);
             Assert.Equal("SN01", driver.Inverters[0].SerialNumber);
