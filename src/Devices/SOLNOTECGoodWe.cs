@@ -119,9 +119,9 @@ namespace SOLNOTEC.Devices
 			get { return inverterList; }
 			}
 
-		private void setInverters(List<GoodWeInverter> b)
+		private void setInverters(List<GoodWeInverter> inverters)
 			{
-			inverterList = b;
+			inverterList = inverters;
 			}
 
 		public override string ToString()
@@ -136,11 +136,11 @@ namespace SOLNOTEC.Devices
 			try
 				{
 				if(polling != null) polling.onConsole = console;
-				List<GoodWeInverter> ak;
+				List<GoodWeInverter> inverters;
 				// The list is copied under dataLock so that Create adding an inverter cannot
 				// disturb the loop.
-				lock(dataLock) ak = Inverters.ToList();
-				foreach(GoodWeInverter inv in ak)
+				lock(dataLock) inverters = Inverters.ToList();
+				foreach(GoodWeInverter inv in inverters)
 					{
 					inv.onConsole = console;
 					foreach(GoodWeSensor s in inv.Sensors.ToList()) s.onConsole = console;
@@ -163,13 +163,13 @@ namespace SOLNOTEC.Devices
 
 				// A port of 0 or less keeps the current ModbusPort.
 				if(port > 0) ModbusPort = port;
-				Int32 ak;
-				// The token is bumped after Dispose and captured in ak; the checks in Poll and the
+				Int32 token;
+				// The token is bumped after Dispose and captured in token; the checks in Poll and the
 				// check before starting polling compare against it.
 				lock(dataLock)
 					{
 					++linkToken;
-					ak = linkToken;
+					token = linkToken;
 					}
 				// Clearing publishedIds makes the next Poll announce every sensor again through
 				// onAdd. A null Battery stays null, and any known value is set to true.
@@ -177,10 +177,10 @@ namespace SOLNOTEC.Devices
 					{
 					failedAddresses.Clear();
 					publishedIds.Clear();
-					foreach(GoodWeInverter ws in Inverters)
+					foreach(GoodWeInverter inverter in Inverters)
 						{
-						ws.failures = 0;
-						ws.hasBattery = ws.Battery == null ? (bool?) null : true;
+						inverter.failures = 0;
+						inverter.hasBattery = inverter.Battery == null ? (bool?) null : true;
 						}
 					}
 
@@ -204,7 +204,7 @@ namespace SOLNOTEC.Devices
 				onBegin?.Invoke();
 				// The first poll runs synchronously under pollLock, bracketed by onBegin and
 				// onEnd.
-				try { lock(pollLock) ok = Poll(ak); }
+				try { lock(pollLock) ok = Poll(token); }
 				finally { onEnd?.Invoke(); }
 
 				// Fail the driver once when nothing is reachable rather than staying green.
@@ -224,7 +224,7 @@ namespace SOLNOTEC.Devices
 					// A Dispose or newer Link that ran meanwhile leaves this call without starting
 					// polling. Otherwise polling starts even after a failed first poll and is told
 					// of the failure at once.
-					if(ak != linkToken) return false;
+					if(token != linkToken) return false;
 					polling = new SOLNOTECPolling() { onConsole = onConsole, onException = onException, onTimedout = pollingUpdate, backoffMaximum = 300 };
 					polling.Start(pollingSeconds);
 					if(!ok) polling.Failed();
@@ -377,12 +377,12 @@ namespace SOLNOTEC.Devices
 					}
 				}
 
-			Boolean ak;
-			lock (pollLock) ak = Poll(token);
+			Boolean ok;
+			lock (pollLock) ok = Poll(token);
 			// A Dispose or Link during the poll leaves the timer's success and failure state
 			// untouched.
 			if(token != linkToken) return;
-			if (ak) calling?.Succeeded();
+			if (ok) calling?.Succeeded();
 			else calling?.Failed();
 			}
 
@@ -397,17 +397,17 @@ namespace SOLNOTEC.Devices
 			onConsole?.Invoke("<SOLNOTECGoodWe> - Dispose() : Releasing all devices");
 			try
 				{
-				SOLNOTECPolling pi;
+				SOLNOTECPolling previous;
 				lock (dataLock)
 					{
 					// Bumping the token makes any poll still in progress stop at its next token
 					// check.
 					++linkToken;
-					pi = polling;
+					previous = polling;
 					polling = null;
 					}
 				// The timer is disposed outside dataLock.
-				pi?.Dispose();
+				previous?.Dispose();
 				if(isLinked)
 					{
 					// Sensors are marked unavailable before isLinked is cleared, because

@@ -15,8 +15,8 @@ namespace SOLNOTEC.License
         private SOLNOTECLogger logger_ = new SOLNOTECLogger();
         public SOLNOTECLogger Logger { get => logger_; private set => logger_ = value; }
 
-        private SOLNOTECFileFlag? env = null;
-        private SOLNOTECFileFlag? dev = null;
+        private SOLNOTECFileFlag? driverFlag = null;
+        private SOLNOTECFileFlag? developmentFlag = null;
         private SOLNOTECPolling? polling = null;
 
         private bool isOn_ = false;
@@ -50,8 +50,8 @@ namespace SOLNOTEC.License
             onConsole?.Invoke("SOLNOTECDebugSwitch.Dispose()");
             disposed_ = true;
             polling?.Dispose();
-            env?.Dispose();
-            dev?.Dispose();
+            driverFlag?.Dispose();
+            developmentFlag?.Dispose();
             Logger?.Stop();
         }
 
@@ -64,9 +64,9 @@ namespace SOLNOTEC.License
             onConsole?.Invoke($"SOLNOTECDebugSwitch.Start(1): driver:{driver}");
             if (atStart_)
                 CrestronConsole.PrintLine($"{module_}:{driverVersion} starting...");
-            env = new SOLNOTECFileFlag("debug", driver);
-            dev = new SOLNOTECFileFlag("debug", "development");
-            foreach (SOLNOTECFileFlag flag in new SOLNOTECFileFlag[] { env, dev })
+            driverFlag = new SOLNOTECFileFlag("debug", driver);
+            developmentFlag = new SOLNOTECFileFlag("debug", "development");
+            foreach (SOLNOTECFileFlag flag in new SOLNOTECFileFlag[] { driverFlag, developmentFlag })
             {
                 flag.onException = OnException;
                 flag.onChanged = OnWatch;
@@ -110,7 +110,7 @@ namespace SOLNOTEC.License
                 return;
             lock (sync_)
             {
-                bool on = atStart_ || alsoOn_ || (env?.isSet ?? false) || (dev?.isSet ?? false);
+                bool on = atStart_ || alsoOn_ || (driverFlag?.isSet ?? false) || (developmentFlag?.isSet ?? false);
                 if (on == isOn)
                     return;
                 CrestronConsole.PrintLine($"{module_}:{driverVersion} debug mode is {(on ? "on" : "off")}");
