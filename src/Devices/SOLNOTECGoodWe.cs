@@ -180,11 +180,11 @@ namespace SOLNOTEC.Devices
 					foreach(GoodWeInverter inverter in Inverters)
 						{
 						inverter.failures = 0;
-						inverter.hasBattery = inverter.Battery == null ? (bool?) null : true;
+						inverter.hasBattery = inverter.Battery == null ? null : true;
 						}
 					}
 
-				configuredAddresses = SOLNOTEC.Support.SOLNOTECUdp.addressList(addresses ?? string.Empty, onConsole);
+				configuredAddresses = SOLNOTECUdp.addressList(addresses ?? string.Empty, onConsole);
 				searchEnabled = search;
 				// With search off, only the configured addresses are polled.
 				List<string> hosts = Merge(search ? Search() : new List<string>());
@@ -276,13 +276,13 @@ namespace SOLNOTEC.Devices
 					if (!udp.IsRunning) return found;
 
 					byte[] request = System.Text.Encoding.ASCII.GetBytes(cDiscovery);
-					List<System.Net.IPEndPoint> targets = SOLNOTEC.Support.SOLNOTECUdp.broadcastTargets(cDiscoveryPort, onConsole, onException);
+					List<IPEndPoint> targets = SOLNOTECUdp.broadcastTargets(cDiscoveryPort, onConsole, onException);
 					// The request travels twice and the timer spans both.
 					for (Int32 burst = 0; burst < 2; ++burst)
 						{
-						foreach(System.Net.IPEndPoint target in targets)
+						foreach(IPEndPoint target in targets)
 							udp.Send(request, target);
-						Thread.Sleep(System.Math.Max(1, searchSeconds) * 500);
+						Thread.Sleep(Math.Max(1, searchSeconds) * 500);
 						}
 					udp.Stop();
 					}
@@ -347,7 +347,7 @@ namespace SOLNOTEC.Devices
 					// 35000 is the first register of the nameplate block.
 					var plate = modbus.ReadHolding(Unit, 35000, 33);
 					if(plate == null)
-						return modbus.lastException >= 1 && modbus.lastException <= 3 ? (bool?) false : null;
+						return modbus.lastException >= 1 && modbus.lastException <= 3 ? false : null;
 					return true;
 					}
 				}
@@ -518,7 +518,7 @@ namespace SOLNOTEC.Devices
 		private bool Read(string address, ref GoodWeInverter info, List<SOLNOTECBaseDevice> inverters)
 			{
 			onConsole?.Invoke("<SOLNOTECGoodWe> - Read() : " + address);
-			using (SOLNOTECModbus modbus = New(address, ModbusPort, System.Math.Max(1, timeoutSeconds) * 1000))
+			using (SOLNOTECModbus modbus = New(address, ModbusPort, Math.Max(1, timeoutSeconds) * 1000))
 				{
 				if(modbus == null) return false;
 				try
@@ -599,11 +599,10 @@ namespace SOLNOTEC.Devices
 			info.SerialNumber = serial;
 			info.Model = SOLNOTECModbus.text(plate, 11, 5);
 			info.FirmwareVersion = SOLNOTECModbus.text(plate, 21, 6);
-			info.setProtocol((int) plate[1]); // Protocol version
-			var newInverter = info;
-			foreach(var embedded in newInverter.Sensors) embedded.onConsole = onConsole;
+			info.setProtocol(plate[1]); // Protocol version
+			foreach(var embedded in info.Sensors) embedded.onConsole = onConsole;
 
-			lock (dataLock) Inverters.Add(newInverter);
+			lock (dataLock) Inverters.Add(info);
 
 			{
 				// Two machines means two plants, numbered by instance.
@@ -612,14 +611,14 @@ namespace SOLNOTEC.Devices
 				// becomes plant 1 and each later one gets its count, for example 2 and then 3. A
 				// lone inverter keeps no plant number.
 				if(plants == 2) Inverters[0].SetIndex(1);
-				if (plants > 1) newInverter.SetIndex(plants);
+				if (plants > 1) info.SetIndex(plants);
 
 				// The driver's own model, serial and firmware come from the first inverter only.
 				if(Inverters.Count == 1)
-					{ Model = newInverter.Model; SerialNumber = serial; FirmwareVersion = newInverter.FirmwareVersion; }
+					{ Model = info.Model; SerialNumber = serial; FirmwareVersion = info.FirmwareVersion; }
 
-				onConsole?.Invoke($"<SOLNOTECGoodWe> - Create() : Created {address}, model = {newInverter.Model}, serial = {serial}, rated = {newInverter.RatedPower} W, firmware = {newInverter.FirmwareVersion}");
-				return newInverter;
+				onConsole?.Invoke($"<SOLNOTECGoodWe> - Create() : Created {address}, model = {info.Model}, serial = {serial}, rated = {info.RatedPower} W, firmware = {info.FirmwareVersion}");
+				return info;
 				}
 			}
 
