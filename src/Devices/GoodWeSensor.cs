@@ -18,7 +18,7 @@ namespace SOLNOTEC.Devices
             Name = name;
             BaseName = name;
             Address = inverter.Address;
-            Manufacturer = "GoodWe";
+            Manufacturer = SOLNOTECGoodWe.cManufacturer;
             hasTransition = false; // we'll use our own
             isReadOnly = true; // we cannot control this device
         }
