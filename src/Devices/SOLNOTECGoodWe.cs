@@ -164,7 +164,7 @@ namespace SOLNOTEC.Devices
 				// A port of 0 or less keeps the current ModbusPort.
 				if(port > 0) ModbusPort = port;
 				Int32 token;
-				// The token is bumped after Dispose and captured in token; the checks in Poll and the
+				// linkToken is bumped after Dispose and captured in token; the checks in Poll and the
 				// check before starting polling compare against it.
 				lock(dataLock)
 					{
